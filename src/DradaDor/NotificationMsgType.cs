@@ -1,0 +1,11 @@
+namespace DradaDor
+{
+    public enum NotificationMsgType
+    {
+        UpdateStart,
+        UpdateInProgress,
+        UpdateCompleted,
+        DotNetUpgrade,
+        RestartRequired
+    }
+}
