@@ -23,6 +23,7 @@ namespace DradaDor
 
         public AutoUpdateNotification()
         {
+            brandingHelper.Init();
             RegisterEventHandler();
         }
 
@@ -193,7 +194,7 @@ namespace DradaDor
             ToastNotification toast = null;
             try
             {
-                var title = Resource.RestartRequiredTitle;
+                var title = string.Format(Resource.RestartRequiredTitle, brandingHelper.GetBrandName());
                 var msg = string.Format(Resource.RestartRequiredMessage, brandingHelper.GetBrandName());
                 var restartBtnTxt = Resource.RestartRequiredButton;
                 var action = ButtonAction.OS_REBOOT;
