@@ -96,6 +96,7 @@ namespace DradaDor.Tests
         [Fact]
         public void RebootClickRestartsTheMachineThroughShutdown()
         {
+            Assert.True(File.Exists(Path.Combine(StubsBin, "shutdown")), "the shutdown stand-in must come first on PATH");
             Assert.Equal("shutdown /r /t 0", Run("DradaDor.exe", "-ToastActivated action=OS_REBOOT").Trim());
         }
 
