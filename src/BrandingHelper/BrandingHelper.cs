@@ -104,6 +104,7 @@ namespace BrandingHelper
             // therefore updating it here.
             string[] CEB_PROCESSES = { "ObrotroEnterpriseBrowserApp", "CebBootstrapperHelper", "CebPrerequisiteInstaller", "CEBInstaller", "CEBUpdaterService", "CEBUpdater", "CEBDiagnosticTool" };
             string executionFolderPath = System.IO.Path.GetDirectoryName(currentProcess.MainModule.FileName);
+            currentProcess.Dispose();
             isIndependentBrowser = CEB_PROCESSES.Contains(processName, StringComparer.OrdinalIgnoreCase) || isIndependentBrowser;
             string BrandingHelperDll = (isIndependentBrowser) ? BrowserBrandingLibrary : BrandingLibrary;
             _strBrandName = (isIndependentBrowser) ? DEFAULT_BROWSER_NAME : STR_DEFAULT_BRAND_NAME;    
@@ -116,7 +117,7 @@ namespace BrandingHelper
                 if (path == "")
                 {
                     string installFolder = GetInstallPath(isIndependentBrowser);
-                    string absolutePath = string.IsNullOrEmpty(installFolder) ? System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), BrandingHelperDll) : System.IO.Path.Combine(installFolder, subFolder, BrandingHelperDll);
+                    string absolutePath = string.IsNullOrEmpty(installFolder) ? System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BrandingHelperDll) : System.IO.Path.Combine(installFolder, subFolder, BrandingHelperDll);
 
                     if (!string.IsNullOrEmpty(executionFolderPath))
                     {

@@ -44,7 +44,7 @@ namespace DradaDor
                         if (actionString.Equals(ButtonAction.OPEN_SSP_TO_SUBSCRIBE.ToString(), StringComparison.OrdinalIgnoreCase))
                         {
                             string filePath = Path.Combine(regValue.GetIcaClientInstallationPath(), @"SelfServicePlugin\SelfService.exe");
-                            if (File.Exists(filePath))
+                            if (Path.IsPathRooted(filePath) && File.Exists(filePath))
                             {
                                 Process.Start(filePath, "-showAppPicker");
                                 Log.Debug($"SSP launched successfully from {filePath} with arguments {"-showAppPicker"}.");
@@ -69,7 +69,7 @@ namespace DradaDor
                         else if (actionString.Equals(ButtonAction.WHATS_NEW_IN_RELEASE.ToString(), StringComparison.OrdinalIgnoreCase))
                         {
                             string filePath = Path.Combine(regValue.GetReceiverFolderPath(), "ObrotroWorkspacePluginInfo.exe");
-                            if (File.Exists(filePath))
+                            if (Path.IsPathRooted(filePath) && File.Exists(filePath))
                             {
                                 new Process
                                 {

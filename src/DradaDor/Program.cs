@@ -17,7 +17,7 @@ namespace DradaDor
 {
     public class Program
     {
-        private static ILog Log;
+        private static ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static int ERROR_ACCESS_DENIED = 5;
         private static uint TH32CS_SNAPPROCESS = 0x00000002;
 
@@ -73,6 +73,8 @@ namespace DradaDor
         /// <returns>Returns TRUE if the next entry of the process list has been copied to the buffer or FALSE otherwise.</returns>
         [DllImport("kernel32.dll")]
         private static extern bool Process32Next(IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
         [DllImport("shell32.dll")]
         private static extern void SetCurrentProcessExplicitAppUserModelID(
               [MarshalAs(UnmanagedType.LPWStr)] string AppID);
@@ -186,6 +188,7 @@ namespace DradaDor
             if (!Program.Process32First(handleToSnapshot, ref procEntry))
             {
                 Log.Debug("Process32First value is NULL. Returning");
+                CloseHandle(handleToSnapshot);
                 return null;
             }
 
@@ -197,6 +200,7 @@ namespace DradaDor
                 }
             }
             while (ppid == 0 && Process32Next(handleToSnapshot, ref procEntry));
+            CloseHandle(handleToSnapshot);
 
             if (ppid > 0)
             {

@@ -1,5 +1,5 @@
-/* Stand-in for Windows' kernel32 off Windows: the toolhelp process snapshot, read from /proc,
-   and LoadLibrary/GetProcAddress, which are dlopen/dlsym here. */
+/* Stand-in for Windows' kernel32 off Windows: the toolhelp process snapshot, read from /proc
+   and closed by CloseHandle, and LoadLibrary/GetProcAddress, which are dlopen/dlsym here. */
 #include <ctype.h>
 #include <dirent.h>
 #include <dlfcn.h>
@@ -55,6 +55,11 @@ int Process32First(DIR *snapshot, PROCESSENTRY32 *entry)
 {
     rewinddir(snapshot);
     return Process32Next(snapshot, entry);
+}
+
+int CloseHandle(DIR *snapshot)
+{
+    return closedir(snapshot) == 0;
 }
 
 void *LoadLibrary(const char *fileName)

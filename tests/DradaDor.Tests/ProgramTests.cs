@@ -9,7 +9,8 @@ using Branding = BrandingHelper.BrandingHelper;
 namespace DradaDor.Tests
 {
     /// <summary>
-    /// DradaDor.exe started as the updater and Windows start it, and the BrandingHelper example, from their output folder.
+    /// DradaDor.exe started as the updater and Windows start it, and the BrandingHelper example, from their output folder
+    /// unless a test says otherwise.
     /// </summary>
     public sealed class ProgramTests : IDisposable
     {
@@ -18,6 +19,7 @@ namespace DradaDor.Tests
         // Under Mono, root counts as an administrator and logs beside the exe; anyone else under TMPDIR.
         private static readonly string AdminLog = Path.Combine(BinDir, "Obrotro", "Logs", "DradaDor.log");
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "DradaDor.Tests." + Guid.NewGuid().ToString("N"));
+        private string _workingDirectory = BinDir;
 
         public ProgramTests()
         {
@@ -39,7 +41,7 @@ namespace DradaDor.Tests
             }
             var start = new ProcessStartInfo("mono", $"{program} {arguments}")
             {
-                WorkingDirectory = BinDir,
+                WorkingDirectory = _workingDirectory,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
@@ -137,6 +139,13 @@ namespace DradaDor.Tests
             Assert.Equal("Brand name: Obrotro Workspace\nHelp URL: \nRebranding type: 2\n", Run("BrandingInfo.exe", ""));
             Assert.Equal("Brand name: Acme Desk\nHelp URL: https://help.example/acme\nRebranding type: 1\n",
                 Run("BrandingInfo.exe", "", "OBROTRO_BRAND_NAME=Acme Desk", "OBROTRO_HELP_URL=https://help.example/acme", "OBROTRO_REBRANDING_TYPE=1"));
+        }
+
+        [Fact]
+        public void BrandingInfoStartedFromAnotherFolderLoadsTheBrandingDllBesideIt()
+        {
+            _workingDirectory = _dir;
+            Assert.StartsWith("Brand name: Acme Desk\n", Run(Path.Combine(BinDir, "BrandingInfo.exe"), "", "OBROTRO_BRAND_NAME=Acme Desk"));
         }
     }
 }
