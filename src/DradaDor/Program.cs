@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using log4net.Config;
 using UtilityDotNet;
 using System.Reflection;
-using DradaDor;
 using log4net;
 using System.Security.Principal;
 using Newtonsoft.Json;
@@ -185,7 +184,7 @@ namespace DradaDor
 
             PROCESSENTRY32 procEntry = new PROCESSENTRY32 { dwSize = (uint)Marshal.SizeOf(typeof(PROCESSENTRY32)) };
 
-            if (!Program.Process32First(handleToSnapshot, ref procEntry))
+            if (!Process32First(handleToSnapshot, ref procEntry))
             {
                 Log.Debug("Process32First value is NULL. Returning");
                 CloseHandle(handleToSnapshot);
