@@ -4,8 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Log = log4net.ILog;
-using LogManager = log4net.LogManager;
+using log4net;
 using Windows.UI.Notifications;
 using System.Runtime.Versioning;
 using UpdaterServiceUtility.Models;
@@ -17,7 +16,7 @@ namespace DradaDor
     [SupportedOSPlatform("windows")]
     public class AutoUpdateNotification
     {
-        private static readonly Log Log =
+        private static readonly ILog Log =
               LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static readonly BrandingHelper.BrandingHelper brandingHelper = BrandingHelper.BrandingHelper.GetBrandingHelper();
 
