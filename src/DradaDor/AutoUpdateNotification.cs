@@ -46,7 +46,7 @@ namespace DradaDor
                             if (Path.IsPathRooted(filePath) && File.Exists(filePath))
                             {
                                 Process.Start(filePath, "-showAppPicker");
-                                Log.Debug($"SSP launched successfully from {filePath} with arguments {"-showAppPicker"}.");
+                                Log.Debug($"SSP launched successfully from {filePath} with arguments -showAppPicker.");
                             }
                             else
                             {
@@ -133,8 +133,7 @@ namespace DradaDor
                 if (data.IsUpdateInstallInProgress)
                     toast.ExpirationTime = DateTimeOffset.Now.AddSeconds(10);
 
-                var ToastNotifierObj = ToastNotificationManagerCompat.CreateToastNotifier();
-                ToastNotifierObj.Show(toast);
+                ToastNotificationManagerCompat.CreateToastNotifier().Show(toast);
                 Log.Debug("Notification shown successfully.");
             }
             catch (Exception exp)
@@ -150,8 +149,7 @@ namespace DradaDor
                 var toast = GetToastNotification(msgType);
                 if (toast != null)
                 {
-                    var ToastNotifierObj = ToastNotificationManagerCompat.CreateToastNotifier();
-                    ToastNotifierObj.Show(toast);
+                    ToastNotificationManagerCompat.CreateToastNotifier().Show(toast);
                     Log.Debug($"Notification shown successfully for msg type: {msgType}.");
                 }
             }
@@ -195,16 +193,14 @@ namespace DradaDor
             {
                 var title = string.Format(Resource.RestartRequiredTitle, brandingHelper.GetBrandName());
                 var msg = string.Format(Resource.RestartRequiredMessage, brandingHelper.GetBrandName());
-                var restartBtnTxt = Resource.RestartRequiredButton;
-                var action = ButtonAction.OS_REBOOT;
 
                 var content = new ToastContentBuilder()
                                 .AddText(title)
                                 .AddText(msg);
 
                 content.AddButton(new ToastButton()
-                    .SetContent(restartBtnTxt)
-                    .AddArgument("action", action.ToString())
+                    .SetContent(Resource.RestartRequiredButton)
+                    .AddArgument("action", ButtonAction.OS_REBOOT.ToString())
                     .SetBackgroundActivation());
 
                 toast = new ToastNotification(content.GetXml());
