@@ -16,7 +16,7 @@ namespace DradaDor
 {
     public class Program
     {
-        private static ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static int ERROR_ACCESS_DENIED = 5;
         private static uint TH32CS_SNAPPROCESS = 0x00000002;
 
@@ -157,7 +157,6 @@ namespace DradaDor
                 log4net.GlobalContext.Properties["LogFilePath"] = logFilePath;
 
                 XmlConfigurator.Configure();
-                Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
                 Log.Debug("Logging initialized successfully.");
                 return true;
             }
